@@ -155,12 +155,11 @@ namespace Devart.Shell
                 int next_param_position = (commandLine[i] == '"') ? commandLine.IndexOf('"', i + 1) : commandLine.IndexOf(' ', i);
                 if (next_param_position < 0)
                     next_param_position = commandLine.Length;
-                // A lone pair of quotes gives an empty string here, and parameter[0] below then
-                // throws IndexOutOfRangeException.
+                // A lone pair of quotes gives an empty string here, which is an empty parameter.
                 string parameter = commandLine.Substring(i, next_param_position - i).Trim('"');
                 // With the default sign '\0' no token ever starts an option, so every token is a
                 // parameter of the unnamed leading option.
-                if (parameter[0] == optionSign)
+                if (parameter.Length > 0 && parameter[0] == optionSign)
                     options.Add(new CommandLineOption(parameter.TrimStart(optionSign)));
                 else
                     options[options.Count - 1].AddParameter(parameter);
