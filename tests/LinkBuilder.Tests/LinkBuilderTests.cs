@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace LinkBuilder.Tests
@@ -69,7 +70,7 @@ namespace LinkBuilder.Tests
         {
             string text = WriteLink(assemblyVersion, out int exitCode, args);
 
-            string pattern = @"\r\nURL=http://www\.vendor\.example/" + System.Text.RegularExpressions.Regex.Escape(expectedLink).Replace(@"\*", @"\w+") + @"\r\n";
+            string pattern = @"\r\nURL=http://www\.vendor\.example/" + Regex.Escape(expectedLink).Replace(@"\*", @"\w+") + @"\r\n";
             Assert.Matches(pattern, text);
         }
 
