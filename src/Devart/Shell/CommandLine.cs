@@ -217,8 +217,8 @@ namespace Devart.Shell
         {
             get
             {
-                // Tokens are joined with single spaces and without their quotes, so a parameter
-                // that contained spaces can no longer be told apart from two tokens.
+                // Tokens are joined with single spaces. An empty token or one that contains spaces
+                // gets its quotes back, so it stays one parameter when the line is parsed again.
                 StringBuilder sb = new StringBuilder();
                 foreach (string s in arguments)
                 {
@@ -226,7 +226,7 @@ namespace Devart.Shell
                     {
                         sb.Append(' ');
                     }
-                    sb.Append(s);
+                    sb.Append((s.Length == 0 || s.IndexOf(' ') >= 0) ? "\"" + s + "\"" : s);
                 }
 
                 return sb.ToString();
