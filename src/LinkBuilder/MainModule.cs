@@ -205,9 +205,6 @@ namespace LinkBuilder
                     // with URL and ShowCommand keys.
                     sw.Write(string.Format(_data_format, url));
                 }
-                catch
-                {
-                }
                 finally
                 {
                     if (sw != null)
